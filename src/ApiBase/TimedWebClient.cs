@@ -1,0 +1,52 @@
+using System.ComponentModel;
+using System.Net;
+using SplitMediaLabs.Xsplit.AddinFramework.Classes;
+
+
+namespace Galnenor.ApiBase
+{
+    /// <summary>
+    /// Keeps the Visual Studio designer from opening this class as a component surface.
+    /// </summary>
+    [DesignerCategory("Code")]
+    public class TimedWebClient : WebClient
+    {
+        public int Timeout { get; set; }
+
+        public TimedWebClient(int timeoutMillis)
+        {
+            Timeout = timeoutMillis;
+        }
+
+        /// <summary>
+        /// Timeout is read on each request, so changing it affects later requests only.
+        /// </summary>
+        protected override WebRequest GetWebRequest(System.Uri address)
+        {
+            var wr = base.GetWebRequest(address);
+            if (wr != null)
+            {
+                wr.Timeout = Timeout;
+                if (wr is HttpWebRequest cw)
+                {
+                    // Keep-alive off gives every request a fresh connection, so the IPv6 rule is
+                    // checked each time.
+                    cw.KeepAlive = false;
+                    if (StaticClass.UseIpV4Only)
+                        cw.ServicePoint.BindIPEndPointDelegate = (servicePoint, remoteEndPoint, retryCount) =>
+                        {
+                            var ep = remoteEndPoint.ToString();
+                            var host = servicePoint.Address.AbsoluteUri;
+                            // Throwing fails this connection attempt; returning null leaves the
+                            // local endpoint choice to the system.
+                            if (System.Net.Sockets.AddressFamily.InterNetworkV6 == remoteEndPoint.AddressFamily)
+                                throw new System.InvalidOperationException("don't use ipv6");
+                            return null;
+                        };
+                }
+            }
+
+            return wr;
+        }
+    }
+}
