@@ -604,6 +604,7 @@ namespace Galnenor
         protected override void OnBeforeFixChannelSettings(bool isEditing, bool isAdding)
         {
             base.OnBeforeFixChannelSettings(isEditing, isAdding);
+            CustomFixChannelSettings(this.Channel);
             if (isAdding)
             {
                 // A newly added channel always starts from the default codec commands.
