@@ -304,7 +304,7 @@ namespace SplitMediaLabs.Xsplit.AddinFramework
         }
 
         /// <summary>
-        /// Binds the codec lists, the channel's account and the StreamAuth's servers and channels.
+        /// Binds the codec lists, the channel's account, the servers and the channels.
         /// </summary>
         protected virtual void SetChannelToUi()
         {
@@ -317,12 +317,15 @@ namespace SplitMediaLabs.Xsplit.AddinFramework
 
             txtUsername.Text = Channel.Username;
             txtPassword.Text = Channel.Password;
-            Bind(cboIngest, StreamAuth.GetRtmpTargets());
             FetchChannels2();
         }
 
+        /// <summary>
+        /// Binds the StreamAuth's servers and channels.
+        /// </summary>
         protected void FetchChannels2()
         {
+            Bind(cboIngest, StreamAuth.GetRtmpTargets());
             Bind(cboStreamChannel, StreamAuth.GetChannels() ?? new Dictionary<string, string>());
             fetchChannels = false;
         }

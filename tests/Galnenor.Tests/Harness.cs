@@ -58,6 +58,7 @@ namespace Galnenor.Tests
 
         public static GalnenorProps NewProps(Channel channel, IAddinHost host = null)
         {
+            Assert.NotNull(Data);
             return new GalnenorProps(new ChannelPropsArgs(host ?? new TestHost(), channel));
         }
 
