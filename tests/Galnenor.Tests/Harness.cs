@@ -22,11 +22,9 @@ namespace Galnenor.Tests
 {
     internal class TestHost : IAddinHost
     {
-        public bool NewBwTest = true;
-
         public bool UseNewBWTest()
         {
-            return NewBwTest;
+            return true;
         }
 
         public void GetBWStats(ref long bytesPerSec, ref long lastSendBytesPerSec, ref long minSendBytesPerSec, ref long avgSendBytesPerSec)
@@ -56,10 +54,10 @@ namespace Galnenor.Tests
             get { return service.Value; }
         }
 
-        public static GalnenorProps NewProps(Channel channel, IAddinHost host = null)
+        public static GalnenorProps NewProps(Channel channel)
         {
             Assert.NotNull(Data);
-            return new GalnenorProps(new ChannelPropsArgs(host ?? new TestHost(), channel));
+            return new GalnenorProps(new ChannelPropsArgs(new TestHost(), channel));
         }
 
         /// <summary>
