@@ -70,6 +70,7 @@ namespace Galnenor
             System.Windows.Forms.Form authWindowForm, SplitMediaLabs.Xsplit.AddinFramework.IAddinHost host, string authUrl, out bool authComplete)
         {
             authComplete = false;
+            this.authComplete = false;
             this.oauthInst = oauthInst;
             // Only the first form's handle is kept, and later calls reuse it.
             if (mainHandle == IntPtr.Zero)

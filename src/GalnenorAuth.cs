@@ -416,11 +416,11 @@ namespace Galnenor
 			{
 				if (GetAccessToken(code))
 				{
-					doPostAuthProc();
 					if (Channel == null)
 					{
 						Channel = new Channel();
 					}
+					doPostAuthProc();
 					// A token object is returned only when the profile has a username and a
 					// nonzero id; otherwise the result is null.
 					if (UserProfile != null && !string.IsNullOrEmpty(UserProfile.username) && UserProfile.id != 0)

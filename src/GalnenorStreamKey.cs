@@ -18,7 +18,7 @@ namespace Galnenor
         }
 
         /// <summary>
-        /// Only streamKey is copied; srtUrl on the result stays null even when the reply has one.
+        /// Copies streamKey and srtUrl; throws ArgumentException on a null or error reply.
         /// </summary>
         public static GalnenorStreamKey FromJsonToken(GalnenorStreamKeyJson jsonToken)
         {
@@ -29,7 +29,8 @@ namespace Galnenor
 
             return new GalnenorStreamKey
             {
-                streamKey = jsonToken.streamKey
+                streamKey = jsonToken.streamKey,
+                srtUrl = jsonToken.srtUrl
             };
         }
     }

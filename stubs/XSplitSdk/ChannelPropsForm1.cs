@@ -175,11 +175,12 @@ namespace SplitMediaLabs.Xsplit.AddinFramework
         public IAddinHost Host { get; set; }
 
         /// <summary>
-        /// Setting the channel hands it to the StreamAuth too.
+        /// The form and its StreamAuth share one channel: setting it hands it to the StreamAuth, and
+        /// a channel the StreamAuth makes is the form's too.
         /// </summary>
         public Channel Channel
         {
-            get { return channel; }
+            get { return streamAuth != null ? streamAuth.Channel : channel; }
             set
             {
                 channel = value;

@@ -38,6 +38,7 @@ namespace Galnenor.Tests
             Assert.Throws<ArgumentException>(() => GalnenorIngest.FromJsonToken(null));
             Assert.Throws<ArgumentException>(() => GalnenorStreamKey.FromJsonToken(new GalnenorStreamKeyJson { error_description = "No key" }));
             Assert.Equal("abc", AuthToken.FromJsonToken(new AuthTokenJson { access_token = "abc" }).access_token);
+            Assert.Equal("srt://ingest.example:2010", GalnenorStreamKey.FromJsonToken(new GalnenorStreamKeyJson { streamKey = "k", srtUrl = "srt://ingest.example:2010" }).srtUrl);
         }
     }
 }

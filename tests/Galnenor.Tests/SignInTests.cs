@@ -32,6 +32,19 @@ namespace Galnenor.Tests
                 Assert.NotNull(props.GetProfileData<string>(props.ProfileId, "access_token"));
                 Assert.Equal(account.streamKey, Field<ComboBox>(props, "cboStreamChannel").SelectedValue);
                 Assert.Equal(Data.servers.Count + 1, Field<ComboBoxPing>(props, "cboIngestWithPing").Items.Count);
+
+                // A second sign-in on the same helper that the user closes is no success.
+                using (var auth = new ExternalAuth())
+                using (var closer = new Timer { Interval = 200 })
+                {
+                    bool complete;
+                    auth.DoAuthProc(props.oauth, props, props.Host, Api.WebServerAuthUrl, out complete);
+                    Assert.True(complete);
+                    closer.Tick += (sender, e) => Application.OpenForms.OfType<CefForm>().ToList().ForEach(form => form.Close());
+                    closer.Start();
+                    auth.DoAuthProc(props.oauth, props, props.Host, "http://signin.invalid/", out complete);
+                    Assert.False(complete);
+                }
             });
         }
 
@@ -120,6 +133,11 @@ namespace Galnenor.Tests
             var again = json.Deserialize<Dictionary<string, string>>(props.oauth.GetTokenDetails3(token["storageId"]));
             Assert.Equal(token["token"], again["token"]);
             Assert.Null(props.oauth.GetTokenDetails3(json.Serialize(new { userId = "1", username = Data.account.username })));
+
+            // The host may hand over a login before any channel exists.
+            var noChannel = NewProps(null);
+            Assert.Equal(Data.account.username, json.Deserialize<Dictionary<string, string>>(SignIn(noChannel))["username"]);
+            Assert.NotNull(noChannel.GetProfileData<string>(noChannel.ProfileId, "access_token"));
 
             Open(props, () =>
             {
