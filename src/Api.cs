@@ -160,7 +160,7 @@ namespace Galnenor
             /// reply yields default(T). Only ArgumentException and WebException are wrapped; other
             /// exceptions pass through unchanged.
             /// </summary>
-            public T CallMethod2<T>(string resourceUri, IDictionary<string, object> arguments, string method, string accessToken)
+            public T CallMethod<T>(string resourceUri, IDictionary<string, object> arguments, string method, string accessToken)
             {
                 if (string.IsNullOrEmpty(resourceUri))
                 {

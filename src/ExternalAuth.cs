@@ -46,7 +46,7 @@ namespace Galnenor
             this.ExternalAuthHandler.StopPortListener();
             if (mainHandle != IntPtr.Zero)
             {
-                var hWnd = ((IntPtr)mainHandle).ToInt64().ToString(System.Globalization.NumberFormatInfo.InvariantInfo);
+                var hWnd = mainHandle.ToInt64().ToString(System.Globalization.NumberFormatInfo.InvariantInfo);
 
                 ScriptPluginDllHelper.Instance.CallXjsDllMethod("XSplit.Window.SetState", new System.Collections.Generic.List<string>() { hWnd });
                 ScriptPluginDllHelper.Instance.CallXjsDllMethod("XSplit.Window.SetForegroundWindow", new System.Collections.Generic.List<string>() { hWnd });
@@ -80,14 +80,14 @@ namespace Galnenor
             // Clears any listener left over from an earlier attempt before opening a new one.
             this.ExternalAuthHandler.StopPortListener(false);
 
-            string reply = null;
-            if (!string.IsNullOrEmpty(reply = this.ExternalAuthHandler.StartPortListener(serviceName, null, StaticClass.UseExternalBrowserForAuth2)))
+            string port = null;
+            if (!string.IsNullOrEmpty(port = this.ExternalAuthHandler.StartPortListener(serviceName, null, StaticClass.UseExternalBrowserForAuth2)))
             {
                 // The listener port goes to the service inside state as Base64 JSON, e.g. port
                 // 5000 becomes the Base64 of {"cbport":5000}.
                 authUrl = XSplit.CommonUtils.Utils.AddQueryStrings(authUrl, true, true, new[]
                     {
-                        string.Format("state={0}",Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(string.Format("{{\"cbport\":{0}}}", reply))))
+                        string.Format("state={0}",Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(string.Format("{{\"cbport\":{0}}}", port))))
                 });
                 SplitMediaLabs.Xsplit.AddinFramework.Utils.OpenLinkInBrowser(authUrl);
 

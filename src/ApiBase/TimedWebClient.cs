@@ -23,20 +23,18 @@ namespace Galnenor.ApiBase
         /// </summary>
         protected override WebRequest GetWebRequest(System.Uri address)
         {
-            var wr = base.GetWebRequest(address);
-            if (wr != null)
+            var request = base.GetWebRequest(address);
+            if (request != null)
             {
-                wr.Timeout = Timeout;
-                if (wr is HttpWebRequest cw)
+                request.Timeout = Timeout;
+                if (request is HttpWebRequest httpRequest)
                 {
                     // Keep-alive off gives every request a fresh connection, so the IPv6 rule is
                     // checked each time.
-                    cw.KeepAlive = false;
+                    httpRequest.KeepAlive = false;
                     if (StaticClass.UseIpV4Only)
-                        cw.ServicePoint.BindIPEndPointDelegate = (servicePoint, remoteEndPoint, retryCount) =>
+                        httpRequest.ServicePoint.BindIPEndPointDelegate = (servicePoint, remoteEndPoint, retryCount) =>
                         {
-                            var ep = remoteEndPoint.ToString();
-                            var host = servicePoint.Address.AbsoluteUri;
                             // Throwing fails this connection attempt; returning null leaves the
                             // local endpoint choice to the system.
                             if (System.Net.Sockets.AddressFamily.InterNetworkV6 == remoteEndPoint.AddressFamily)
@@ -46,7 +44,7 @@ namespace Galnenor.ApiBase
                 }
             }
 
-            return wr;
+            return request;
         }
     }
 }
