@@ -42,7 +42,7 @@ namespace Galnenor
 			{
 				if (string.IsNullOrEmpty(_apiDomain))
 				{
-					Uri uri = new Uri("https://api.galnenor.io/v2");
+					Uri uri = new Uri(Api.ApiAddress);
 					_apiDomain = uri.Host;
 				}
 				return _apiDomain;

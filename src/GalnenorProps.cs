@@ -337,7 +337,7 @@ namespace Galnenor
                 // only if the port check passes.
                 if (!checkPort443 || CheckPort443Int(true))
                 {
-                    ShowError((IWin32Window)owner, message, title ?? this.Text, null, icon);
+                    ShowError(owner, message, title ?? this.Text, null, icon);
                 }
             });
         }
@@ -357,7 +357,7 @@ namespace Galnenor
         protected override bool OnBeforeValidate()
         {
             //XSplit seems to check that the password is greater than 1 character before saving the channel.
-            this.txtPassword.Text = "0";
+            this.txtPassword.Text = Constants.NULL_PLACEHOLDER;
 
             // The authorization check runs even when base validation failed. The port check runs
             // only when both have passed.
